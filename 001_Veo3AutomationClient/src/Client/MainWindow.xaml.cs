@@ -1,4 +1,5 @@
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
 
 namespace Veo3Automation.Client;
@@ -18,7 +19,7 @@ public sealed partial class MainWindow : Window
             "        <ColumnDefinition Width=\"*\"/>" +
             "        <ColumnDefinition Width=\"Auto\"/>" +
             "      </Grid.ColumnDefinitions>" +
-            "      <Button Grid.Column=\"1\" VerticalAlignment=\"Center\"" +
+            "      <Button Grid.Column=\"1\" VerticalAlignment=\"Center\" Content=\"Xem\"" +
             "              Tag=\"{Binding JobId, Mode=OneTime}\"" +
             "              Visibility=\"{Binding CompletedActionVisibility, Mode=OneWay}\"/>" +
             "      <StackPanel Grid.Column=\"0\" Spacing=\"2\">" +
@@ -39,6 +40,17 @@ public sealed partial class MainWindow : Window
             "</DataTemplate>");
     }
 
+    // The item layouts are loaded without code-behind: their button is joined to its handler here.
+    private static void HookItemButton(ContainerContentChangingEventArgs args, RoutedEventHandler handler)
+    {
+        if (args.ItemContainer.ContentTemplateRoot is Border { Child: Grid grid } &&
+            grid.Children.OfType<Button>().FirstOrDefault() is { } button)
+        {
+            button.Click -= handler;
+            button.Click += handler;
+        }
+    }
+
     // Item layout for a character sync entry (bound to CharacterSyncItemViewModel).
     private static DataTemplate CreateCharacterSyncItemTemplate()
     {
@@ -50,7 +62,7 @@ public sealed partial class MainWindow : Window
             "        <ColumnDefinition Width=\"*\"/>" +
             "        <ColumnDefinition Width=\"Auto\"/>" +
             "      </Grid.ColumnDefinitions>" +
-            "      <Button Grid.Column=\"1\" VerticalAlignment=\"Center\"" +
+            "      <Button Grid.Column=\"1\" VerticalAlignment=\"Center\" Content=\"Xem\"" +
             "              Tag=\"{Binding Mode=OneTime}\"" +
             "              IsEnabled=\"{Binding CanDownload, Mode=OneWay}\"/>" +
             "      <StackPanel Grid.Column=\"0\" Spacing=\"2\">" +

@@ -148,6 +148,8 @@ public sealed partial class MainWindow
             content.Children.Add(right);
 
             var header = new Grid();
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             right.Children.Add(header);
 
             var name = new StackPanel { Spacing = 2 };
@@ -159,6 +161,11 @@ public sealed partial class MainWindow
                 TextWrapping = TextWrapping.Wrap
             });
             header.Children.Add(name);
+
+            var clearPromptButton = new Button { Content = "Xóa prompt", FontSize = 11, Padding = new Thickness(8, 2, 8, 2), Tag = item.Path };
+            clearPromptButton.Click += ImageDraftClearPromptButton_Click;
+            Grid.SetColumn(clearPromptButton, 1);
+            header.Children.Add(clearPromptButton);
 
             var editor = new TextBox
             {
@@ -423,7 +430,7 @@ public sealed partial class MainWindow
 
                 var mine = await _api.GetMyImageToVideoRequestsAsync(300);
                 var existing = mine.FirstOrDefault(x =>
-                    string.Equals(x.QueueRequestId, head.QueueRequestId, StringComparison.Ordinal));
+                    string.Equals(x.IdempotencyKey, head.IdempotencyKey, StringComparison.Ordinal));
 
                 if (existing is not null)
                 {

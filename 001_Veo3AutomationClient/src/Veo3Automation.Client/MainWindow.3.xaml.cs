@@ -11,11 +11,6 @@ namespace Veo3Automation.Client;
 
 public sealed partial class MainWindow : Window
 {
-    private Grid ImagePagePanel = null!;
-    private InfoBar ImageInfoBar = null!;
-    private Button ChooseImageBatchButton = null!;
-    private Button ImageRefreshButton = null!;
-
     private async Task DownloadCharacterItemAsync(CharacterSyncItemViewModel selected)
     {
         if (_api is null || !selected.CanDownload) return;
@@ -57,7 +52,7 @@ public sealed partial class MainWindow : Window
 
     private void UpdateCharacterLocalQueueSummary()
     {
-        var waiting = _characterLocalQueue.Count(x => x.Phase is CharacterSyncLocalPhase.WaitingAlarm or CharacterSyncLocalPhase.RetryWaiting);
+        var waiting = _characterLocalQueue.Count(x => x.Phase is CharacterSyncLocalPhase.LocalQueued or CharacterSyncLocalPhase.Releasing);
         var blocked = _characterLocalQueue.Count(x => x.Phase == CharacterSyncLocalPhase.Blocked);
         CharacterLocalQueueText.Text = blocked > 0
             ? $"Local FIFO: {waiting} chờ · {blocked} bị chặn an toàn"
@@ -73,10 +68,16 @@ public sealed partial class MainWindow : Window
     private void SaveCharacterQueue() => _characterQueueStore.Save(_characterLocalQueue);
 
     private static bool IsLocalTerminal(CharacterSyncLocalPhase phase)
-        => phase is CharacterSyncLocalPhase.Completed or CharacterSyncLocalPhase.Blocked or CharacterSyncLocalPhase.Cancelled;
+        => phase is CharacterSyncLocalPhase.Completed or CharacterSyncLocalPhase.Failed or CharacterSyncLocalPhase.NeedsReview;
 
     private static bool IsRemoteTerminal(CharacterSyncRequestStatus status)
-        => status is CharacterSyncRequestStatus.Completed or CharacterSyncRequestStatus.Blocked or CharacterSyncRequestStatus.Cancelled;
+        => status is CharacterSyncRequestStatus.Completed or CharacterSyncRequestStatus.Failed or CharacterSyncRequestStatus.NeedsReview;
+
+    private static bool IsCharacterLocalEntryActive(CharacterSyncLocalQueueEntry entry, IReadOnlyDictionary<string, CharacterSyncRequestDto> byId)
+        => !IsLocalTerminal(entry.Phase)
+           && (string.IsNullOrWhiteSpace(entry.ServerRequestId)
+               || !byId.TryGetValue(entry.ServerRequestId, out var remote)
+               || !IsRemoteTerminal(remote.Status));
 
     private static List<int> FindCharacterPromptMismatchLines(IReadOnlyList<string> prompts, string characterName)
     {

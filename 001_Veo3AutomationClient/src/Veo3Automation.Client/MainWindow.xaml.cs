@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
@@ -103,6 +104,131 @@ public sealed partial class MainWindow : Window
         grid.Children.Add(header);
         host.Child = grid;
         return host;
+    }
+
+    private void BuildImageToVideoUi()
+    {
+        NavImageButton = new ToggleButton { Content = "Image → Video", HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+        NavImageButton.Click += NavImageButton_Click;
+        var navPanel = (Panel)NavTextButton.Parent;
+        navPanel.Children.Insert(navPanel.Children.IndexOf(NavTextButton) + 1, NavImageButton);
+
+        ImagePagePanel = new Grid { ColumnSpacing = 16, Visibility = Visibility.Collapsed };
+        ImagePagePanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        ImagePagePanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        ((Panel)TextPagePanel.Parent).Children.Add(ImagePagePanel);
+
+        // Step 1: images and one prompt per image.
+        ChooseImageBatchButton = CreateIconButton("\uE8E5", "Chọn ảnh", "AccentActionButtonStyle");
+        ChooseImageBatchButton.Click += ImagePickImagesButton_Click;
+        var clearAllButton = CreateIconButton("\uE74D", "Xóa tất cả", "SecondaryActionButtonStyle");
+        clearAllButton.Click += ClearAllImageDraftsButton_Click;
+        ImageDraftCountText = CreatePillText(string.Empty);
+        ImagePromptCountText = CreatePillText(string.Empty);
+        ImagePairCountText = CreatePillText(string.Empty);
+        ImageDraftEmptyState = new Border
+        {
+            CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Background = GetBrush("CardSubtleBrush"),
+            Child = new TextBlock { Text = "Chưa có ảnh. Chọn tối đa 20 ảnh, mỗi ảnh một prompt.", Foreground = GetBrush("TextSecondaryBrush"), TextWrapping = TextWrapping.Wrap }
+        };
+        ImageDraftEditorPanel = new StackPanel { Spacing = 8 };
+        ImageDraftEditorScroll = new ScrollViewer { Content = ImageDraftEditorPanel, Visibility = Visibility.Collapsed };
+        ImageDraftListView = new ListView { ItemsSource = _imageDraftImages, SelectionMode = ListViewSelectionMode.None, MaxHeight = 110 };
+        ImageValidationText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
+        QueueImageToVideoButton = CreateIconButton("\uE724", "Tạo video", "AccentActionButtonStyle");
+        QueueImageToVideoButton.HorizontalAlignment = HorizontalAlignment.Stretch;
+        QueueImageToVideoButton.Click += QueueImageToVideoButton_Click;
+        ImageInfoBar = new InfoBar();
+
+        var input = new Grid { RowSpacing = 10 };
+        AddImagePageRows(input,
+            CreateImageStepHeader("1", "\uEB9F", "Chọn ảnh và nhập prompt"),
+            CreateImagePageRow(ChooseImageBatchButton, clearAllButton, ImageDraftCountText, ImagePromptCountText, ImagePairCountText),
+            CreateReadOnlySetting("\uE946", "Giới hạn", "20 ảnh / request", "Mỗi ảnh tối đa 30 MB, STT prompt theo STT ảnh 001..020."),
+            ImageDraftEmptyState, ImageDraftEditorScroll, ImageDraftListView, ImageValidationText, QueueImageToVideoButton, ImageInfoBar);
+        input.RowDefinitions[4].Height = new GridLength(1, GridUnitType.Star);
+        var inputCard = CreateImageCard();
+        inputCard.Child = input;
+        ImagePagePanel.Children.Add(inputCard);
+
+        // Step 2: requests and their videos.
+        ImageRefreshButton = CreateIconButton("\uE72C", "Làm mới", "SecondaryActionButtonStyle");
+        ImageRefreshButton.Click += ImageRefreshButton_Click;
+        ImageClearRequestsButton = CreateIconButton("\uE74D", "Xóa lịch sử", "SecondaryActionButtonStyle");
+        ImageClearRequestsButton.Click += ImageClearRequestsButton_Click;
+        ImageLocalCountText = new TextBlock { Text = "0" };
+        ImageServerActiveCountText = new TextBlock { Text = "0" };
+        ImageCompletedCountText = new TextBlock { Text = "0" };
+        ImageFailedCountText = new TextBlock { Text = "0" };
+        ImageSummaryText = CreatePillText(string.Empty);
+        ImageLiveRequestPanel = new StackPanel { Spacing = 4 };
+        ImageRequestsListView = new ListView { SelectionMode = ListViewSelectionMode.Single };
+        ImageRequestsListView.SelectionChanged += ImageRequestsListView_SelectionChanged;
+        ImageItemsListView = new ListView { SelectionMode = ListViewSelectionMode.Single };
+        ImageItemsListView.SelectionChanged += ImageItemsListView_SelectionChanged;
+        ImagePreviewButton = CreateIconButton("\uE768", "Xem", "SecondaryActionButtonStyle");
+        ImagePreviewButton.Click += ImageItemPreviewButton_Click;
+        ImagePreviewButton.IsEnabled = false;
+        ImageDownloadButton = CreateIconButton("\uE896", "Tải về", "SecondaryActionButtonStyle");
+        ImageDownloadButton.Click += ImageItemDownloadButton_Click;
+        ImageDownloadButton.IsEnabled = false;
+
+        var listSurfaces = new Grid { ColumnSpacing = 10 };
+        listSurfaces.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        listSurfaces.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        listSurfaces.Children.Add(CreateImageListSurface("Request", "Chọn một request để xem từng video", ImageRequestsListView));
+        var itemSurface = CreateImageListSurface("Video", "Chọn một video để xem hoặc tải", ImageItemsListView);
+        Grid.SetColumn(itemSurface, 1);
+        listSurfaces.Children.Add(itemSurface);
+
+        var lists = new Grid { RowSpacing = 10 };
+        AddImagePageRows(lists,
+            CreateImageStepHeader("2", "\uE8FD", "Theo dõi request"),
+            CreateImagePageRow(ImageRefreshButton, ImageClearRequestsButton),
+            CreateImagePageRow(
+                MakeImageCounter("Chờ trên máy", ImageLocalCountText, "AccentBlueBrush", "AccentBlueSoftBrush"),
+                MakeImageCounter("Đang trên Server", ImageServerActiveCountText, "TextPrimaryBrush", "CardSubtleBrush"),
+                MakeImageCounter("Hoàn thành", ImageCompletedCountText, "SuccessBrush", "SuccessSoftBrush"),
+                MakeImageCounter("Lỗi/review", ImageFailedCountText, "DangerBrush", "DangerSoftBrush")),
+            ImageSummaryText,
+            new ScrollViewer { Content = ImageLiveRequestPanel },
+            listSurfaces,
+            CreateImagePageRow(ImagePreviewButton, ImageDownloadButton));
+        lists.RowDefinitions[4].Height = new GridLength(1, GridUnitType.Star);
+        lists.RowDefinitions[5].Height = new GridLength(1, GridUnitType.Star);
+        var listsCard = CreateImageCard();
+        listsCard.Child = lists;
+        Grid.SetColumn(listsCard, 1);
+        ImagePagePanel.Children.Add(listsCard);
+    }
+
+    private static void AddImagePageRows(Grid grid, params FrameworkElement[] rows)
+    {
+        foreach (var row in rows)
+        {
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(row, grid.RowDefinitions.Count - 1);
+            grid.Children.Add(row);
+        }
+    }
+
+    private static StackPanel CreateImagePageRow(params UIElement[] children)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        foreach (var child in children) row.Children.Add(child);
+        return row;
+    }
+
+    private static StackPanel CreateImageStepHeader(string number, string glyph, string title)
+        => CreateImagePageRow(CreateStepBadge(number, glyph),
+            new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, FontSize = 15, VerticalAlignment = VerticalAlignment.Center });
+
+    private static Border CreateImageListSurface(string title, string subtitle, ListView list)
+    {
+        var surface = CreateListSurface(title, subtitle);
+        Grid.SetRow(list, 1);
+        ((Grid)surface.Child).Children.Add(list);
+        return surface;
     }
 
     private static Brush GetBrush(string key)

@@ -18,18 +18,18 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        int count = _imageLocalQueue.Count(x => x.Phase is ImageToVideoLocalPhase.Queued or ImageToVideoLocalPhase.Submitting);
+        int count = _imageLocalQueue.Count(x => x.Phase is ImageToVideoLocalPhase.LocalQueued or ImageToVideoLocalPhase.Releasing);
         SetTextIfChanged(ImageLocalCountText, count.ToString());
     }
 
     private static bool IsImageLocalTerminal(ImageToVideoLocalPhase phase)
-        => phase is ImageToVideoLocalPhase.Submitted or ImageToVideoLocalPhase.Failed or ImageToVideoLocalPhase.Abandoned;
+        => phase is ImageToVideoLocalPhase.Completed or ImageToVideoLocalPhase.Failed or ImageToVideoLocalPhase.NeedsReview;
 
     private static bool IsImageRemoteTerminal(ImageToVideoRequestStatus status)
-        => status is ImageToVideoRequestStatus.Completed or ImageToVideoRequestStatus.Failed or ImageToVideoRequestStatus.Stopped;
+        => status is ImageToVideoRequestStatus.Completed or ImageToVideoRequestStatus.Failed or ImageToVideoRequestStatus.NeedsReview;
 
 
-    private readonly Dictionary<string, (Microsoft.UI.Xaml.Controls.Border Panel, string Url)> _imageRenderedRequests =
+    private readonly Dictionary<string, (Microsoft.UI.Xaml.Controls.Border Card, string Signature)> _imageRenderedRequests =
         new(StringComparer.Ordinal);
     private DateTime _imageHistoryCutoffUtc = DateTime.MinValue;
 
@@ -107,6 +107,11 @@ public sealed partial class MainWindow : Window
         JobsListView.ItemsSource = _jobs;
         CharacterRequestsListView.ItemsSource = _characterRequests;
         CharacterItemsListView.ItemsSource = _characterItems;
+        JobsListView.ItemTemplate = CreateJobItemTemplate();
+        CharacterRequestsListView.ItemTemplate = CreateCharacterSyncRequestTemplate();
+        CharacterItemsListView.ItemTemplate = CreateCharacterSyncItemTemplate();
+        JobsListView.ContainerContentChanging += (_, args) => HookItemButton(args, JobPreviewButton_Click);
+        CharacterItemsListView.ContainerContentChanging += (_, args) => HookItemButton(args, CharacterItemInlinePreviewButton_Click);
         CharacterPromptPreviewList.ItemsSource = _characterPromptPreviewItems;
         PromptTextBox.TextChanged += PromptTextBox_TextChanged;
 
@@ -341,8 +346,6 @@ public sealed partial class MainWindow : Window
         await RunBusyAsync(RefreshAllCoreAsync);
     }
 
-    private async void CharacterClearRequestsButton_Click(object sender, RoutedEventArgs e) { await Task.Yield(); }
-
     private async void CharacterRefreshButton_Click(object sender, RoutedEventArgs e)
     {
         if (_api is null || _busy) return;
@@ -388,11 +391,11 @@ public sealed partial class MainWindow : Window
             .OrderByDescending(job => job.CreatedAtUtc)
             .ToArray();
         SyncTextJobCollection(visibleJobs);
-        int queuedCount = visibleJobs.Count(job => job.Status is JobStatus.PendingText or JobStatus.PendingResolve);
-        int activeCount = visibleJobs.Count(job => !IsTerminalTextStatus(job.Status) && job.Status is not JobStatus.PendingText and not JobStatus.PendingResolve);
+        int queuedCount = visibleJobs.Count(job => job.Status is JobStatus.Queued or JobStatus.Batching);
+        int activeCount = visibleJobs.Count(job => !IsTerminalTextStatus(job.Status) && job.Status is not JobStatus.Queued and not JobStatus.Batching);
         int completedCount = visibleJobs.Count(job => job.Status == JobStatus.Completed);
         int failedCount = visibleJobs.Count(job => job.Status == JobStatus.Failed);
-        int manualCount = visibleJobs.Count(job => job.Status == JobStatus.ManualReview);
+        int manualCount = visibleJobs.Count(job => job.Status == JobStatus.NeedsReview);
         QueuedCountText.Text = queuedCount.ToString();
         ActiveCountText.Text = activeCount.ToString();
         CompletedCountText.Text = completedCount.ToString();
@@ -443,7 +446,7 @@ public sealed partial class MainWindow : Window
     }
 
     private static bool IsTerminalTextStatus(JobStatus status)
-        => status is JobStatus.Completed or JobStatus.Failed or JobStatus.ManualReview;
+        => status is JobStatus.Completed or JobStatus.Failed or JobStatus.NeedsReview;
 
     private void ClearTextHistoryButton_Click(object sender, RoutedEventArgs e)
     {

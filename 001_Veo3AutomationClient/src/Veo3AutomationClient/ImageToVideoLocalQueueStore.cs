@@ -25,7 +25,7 @@ public sealed class ImageToVideoLocalQueueEntry
     public ImageToVideoLocalPhase Phase { get; set; } = ImageToVideoLocalPhase.LocalQueued;
 }
 
-public sealed class ImageToVideoLocalQueueStore
+public abstract class LocalQueueStore<TEntry>(string folderName)
 {
     private readonly object _gate = new();
     private readonly JsonSerializerOptions _jsonOptions = new()
@@ -36,13 +36,13 @@ public sealed class ImageToVideoLocalQueueStore
 
     public string RootFolder { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "Veo3Automation", "Client", "ImageToVideoQueue");
+        "Veo3Automation", "Client", folderName);
 
     public string QueuePath => Path.Combine(RootFolder, "queue.json");
 
     public string RequestFolder => Path.Combine(RootFolder, "requests");
 
-    public IReadOnlyList<ImageToVideoLocalQueueEntry> Load()
+    public IReadOnlyList<TEntry> Load()
     {
         lock (_gate)
         {
@@ -53,7 +53,7 @@ public sealed class ImageToVideoLocalQueueStore
 
             try
             {
-                return JsonSerializer.Deserialize<List<ImageToVideoLocalQueueEntry>>(
+                return JsonSerializer.Deserialize<List<TEntry>>(
                            File.ReadAllText(QueuePath), _jsonOptions) ?? [];
             }
             catch
@@ -65,7 +65,7 @@ public sealed class ImageToVideoLocalQueueStore
         }
     }
 
-    public void Save(IReadOnlyCollection<ImageToVideoLocalQueueEntry> entries)
+    public void Save(IReadOnlyCollection<TEntry> entries)
     {
         lock (_gate)
         {
@@ -77,7 +77,10 @@ public sealed class ImageToVideoLocalQueueStore
             File.Move(tempPath, QueuePath, overwrite: true);
         }
     }
+}
 
+public sealed class ImageToVideoLocalQueueStore() : LocalQueueStore<ImageToVideoLocalQueueEntry>("ImageToVideoQueue")
+{
     public ImageToVideoLocalQueueEntry CreateEntry(
         IReadOnlyList<string> sourceImagePaths,
         IReadOnlyList<string> prompts)

@@ -49,6 +49,9 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
     }
     public Visibility ErrorVisibility => string.IsNullOrWhiteSpace(ErrorText) ? Visibility.Collapsed : Visibility.Visible;
     public ImageToVideoRequestDto? Remote { get => _remote; private set => _remote = value; }
+    public DateTime CreatedAtUtc { get; private set; }
+    public ImageToVideoLocalPhase Phase { get; private set; }
+    public bool IsLocalActive { get; private set; }
 
     public void UpdateFrom(ImageToVideoRequestViewModel source)
     {
@@ -61,6 +64,9 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
         ShortId = source.ShortId;
         ErrorText = source.ErrorText;
         Remote = source.Remote;
+        CreatedAtUtc = source.CreatedAtUtc;
+        Phase = source.Phase;
+        IsLocalActive = source.IsLocalActive;
     }
 
     public static ImageToVideoRequestViewModel From(
@@ -89,17 +95,20 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
             local.CreatedAtUtc,
             Short(local.ServerRequestId ?? local.LocalId),
             remote?.Error ?? local.LastError ?? string.Empty,
-            remote);
+            remote,
+            local.Phase,
+            local.Phase is not (ImageToVideoLocalPhase.Completed or ImageToVideoLocalPhase.Failed or ImageToVideoLocalPhase.NeedsReview));
     }
 
     public static ImageToVideoRequestViewModel FromRemote(ImageToVideoRequestDto remote) => Create(
         remote.RequestId, null, remote.RequestId,
         remote.Items.Count, RemoteStatus(remote.Status), $"{remote.Items.Count} video · Lần {remote.AttemptCount}",
-        remote.CreatedAtUtc, Short(remote.RequestId), remote.Error ?? string.Empty, remote);
+        remote.CreatedAtUtc, Short(remote.RequestId), remote.Error ?? string.Empty, remote, RemotePhase(remote.Status), false);
 
     private static ImageToVideoRequestViewModel Create(
         string key, string? localId, string? serverRequestId, int count, string status, string detail,
-        DateTime createdUtc, string shortId, string error, ImageToVideoRequestDto? remote) => new()
+        DateTime createdUtc, string shortId, string error, ImageToVideoRequestDto? remote,
+        ImageToVideoLocalPhase phase, bool isLocalActive) => new()
     {
         _key = key,
         _localId = localId!,
@@ -110,7 +119,10 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
         _createdLocal = createdUtc.ToLocalTime().ToString("dd/MM HH:mm:ss"),
         _shortId = shortId,
         _errorText = error,
-        _remote = remote
+        _remote = remote,
+        CreatedAtUtc = createdUtc,
+        Phase = phase,
+        IsLocalActive = isLocalActive
     };
 
     private static string LocalStatus(ImageToVideoLocalQueueEntry local, int position) => local.Phase switch
@@ -127,13 +139,22 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
 
     public static string RemoteStatus(ImageToVideoRequestStatus status) => status switch
     {
-        ImageToVideoRequestStatus.Pending => "Đang chờ trên Server",
+        ImageToVideoRequestStatus.Queued => "Đang chờ trên Server",
         ImageToVideoRequestStatus.Claimed => "Worker đã nhận",
-        ImageToVideoRequestStatus.Processing => "Đang xử lý",
-        ImageToVideoRequestStatus.Succeeded => "Hoàn thành",
+        ImageToVideoRequestStatus.Running => "Đang xử lý",
+        ImageToVideoRequestStatus.Completed => "Hoàn thành",
         ImageToVideoRequestStatus.Failed => "Thất bại",
         ImageToVideoRequestStatus.NeedsReview => "Cần kiểm tra",
         _ => status.ToString()
+    };
+
+    // The phase the local FIFO gives an entry whose server request has this status.
+    private static ImageToVideoLocalPhase RemotePhase(ImageToVideoRequestStatus status) => status switch
+    {
+        ImageToVideoRequestStatus.Completed => ImageToVideoLocalPhase.Completed,
+        ImageToVideoRequestStatus.Failed => ImageToVideoLocalPhase.Failed,
+        ImageToVideoRequestStatus.NeedsReview => ImageToVideoLocalPhase.NeedsReview,
+        _ => ImageToVideoLocalPhase.ServerActive
     };
 
     public override string ToString() => $"{StatusText} · {ItemCountText} video · {CreatedLocal} · {ShortId}";

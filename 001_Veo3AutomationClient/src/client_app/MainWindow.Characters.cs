@@ -52,25 +52,6 @@ public sealed partial class MainWindow
             : Windows.ApplicationModel.DataTransfer.DataPackageOperation.None;
     }
 
-    private async void CharacterImageDropZone_Drop(object sender, DragEventArgs e)
-    {
-        try
-        {
-            if (e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems))
-            {
-                var items = await e.DataView.GetStorageItemsAsync();
-                if (items.FirstOrDefault() is StorageFile file)
-                {
-                    SetSelectedCharacterImage(file.Path);
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            SetStatus(ex.Message, "#D94F4F");
-        }
-    }
-
     private void CharacterInput_TextChanged(object sender, TextChangedEventArgs e)
     {
         _characterPromptsChecked = false;

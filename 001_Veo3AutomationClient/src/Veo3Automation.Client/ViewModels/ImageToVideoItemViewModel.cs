@@ -95,7 +95,7 @@ public sealed class ImageToVideoItemViewModel : INotifyPropertyChanged
             _statusText = item.Status switch
             {
                 ImageToVideoItemStatus.Queued => "Đang chờ",
-                ImageToVideoItemStatus.Processing => "Đang xử lý",
+                ImageToVideoItemStatus.Claimed => "Đang xử lý",
                 ImageToVideoItemStatus.Completed => "Hoàn thành",
                 ImageToVideoItemStatus.Failed => "Thất bại",
                 ImageToVideoItemStatus.NeedsReview => "Cần kiểm tra",

@@ -113,11 +113,11 @@ public sealed class JobViewModel : INotifyPropertyChanged
     public static string ToFriendlyStatus(JobStatus status) => status switch
     {
         JobStatus.Queued => "Đang chờ",
-        JobStatus.Reserving => "Đang xếp batch",
-        JobStatus.Rendering => "Đang xử lý",
-        JobStatus.ReadyInSiteBatch => "Chờ trong Veo3Go",
-        JobStatus.Generating => "Đang xử lý",
-        JobStatus.MicDownloading => "Đang render 1080p",
+        JobStatus.Batching => "Đang xếp batch",
+        JobStatus.Submitted => "Đang xử lý",
+        JobStatus.WaitingInTool => "Chờ trong Veo3Go",
+        JobStatus.Processing => "Đang xử lý",
+        JobStatus.Rendering1080p => "Đang render 1080p",
         JobStatus.Downloading => "Đang lấy video",
         JobStatus.Completed => "Hoàn thành",
         JobStatus.Failed => "Thất bại",

@@ -63,15 +63,15 @@ public sealed class CharacterSyncItemViewModel : INotifyPropertyChanged
         _prompt = item.Prompt,
         _statusText = item.Status switch
         {
-            CharacterSyncItemStatus.Pending => "Đang chờ",
-            CharacterSyncItemStatus.Processing => "Đang xử lý",
-            CharacterSyncItemStatus.Succeeded => "Hoàn thành",
+            CharacterSyncItemStatus.Queued => "Đang chờ",
+            CharacterSyncItemStatus.Claimed => "Đang xử lý",
+            CharacterSyncItemStatus.Completed => "Hoàn thành",
             CharacterSyncItemStatus.Failed => "Thất bại",
             CharacterSyncItemStatus.NeedsReview => "Cần kiểm tra",
             _ => item.Status.ToString()
         },
         _errorText = item.Error ?? string.Empty,
-        _canDownload = item.Status == CharacterSyncItemStatus.Succeeded && !string.IsNullOrWhiteSpace(item.OutputArtifactId)
+        _canDownload = item.Status == CharacterSyncItemStatus.Completed && !string.IsNullOrWhiteSpace(item.OutputArtifactId)
     };
 
     private bool SetField<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)

@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
             if (!string.IsNullOrWhiteSpace(local.ServerRequestId))
                 byId.TryGetValue(local.ServerRequestId, out remote);
             var position = 0;
-            if (local.Phase is ImageToVideoLocalPhase.Queued or ImageToVideoLocalPhase.Submitting)
+            if (local.Phase is ImageToVideoLocalPhase.LocalQueued or ImageToVideoLocalPhase.Releasing)
             {
                 position = _imageLocalQueue
                     .Where(x => !IsImageLocalTerminal(x.Phase) && string.IsNullOrWhiteSpace(x.ServerRequestId))
@@ -54,10 +54,10 @@ public sealed partial class MainWindow : Window
             ImageRequestsListView.SelectedItem = _imageRequests.FirstOrDefault(x => x.Key == selectedKey);
 
         var localCount = desired.Count(x => !IsImageLocalTerminal(x.Phase));
-        var serverActive = desired.Count(x => x.Remote is { Status: ImageToVideoRequestStatus.Queued or ImageToVideoRequestStatus.Submitting or ImageToVideoRequestStatus.Submitted });
+        var serverActive = desired.Count(x => x.Remote is { Status: ImageToVideoRequestStatus.Queued or ImageToVideoRequestStatus.Claimed or ImageToVideoRequestStatus.Running });
         var success = desired.Count(x => x.Phase == ImageToVideoLocalPhase.Completed || x.Remote?.Status == ImageToVideoRequestStatus.Completed);
-        var failed = desired.Count(x => x.Remote is { Status: ImageToVideoRequestStatus.Failed or ImageToVideoRequestStatus.Cancelled })
-            + desired.Count(x => x.Phase == ImageToVideoLocalPhase.Failed);
+        var failed = desired.Count(x => x.Remote is { Status: ImageToVideoRequestStatus.Failed or ImageToVideoRequestStatus.NeedsReview }
+            || x.Phase == ImageToVideoLocalPhase.Failed);
         SetTextIfChanged(ImageLocalCountText, localCount.ToString());
         SetTextIfChanged(ImageServerActiveCountText, serverActive.ToString());
         SetTextIfChanged(ImageCompletedCountText, success.ToString());

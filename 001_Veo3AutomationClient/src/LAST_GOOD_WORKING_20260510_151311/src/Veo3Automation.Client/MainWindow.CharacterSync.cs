@@ -3,6 +3,8 @@ using System.Net.Http;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media.Imaging;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
 using Veo3Automation.Client.Api;
 using Veo3Automation.Contracts;
 
@@ -147,7 +149,7 @@ public sealed partial class MainWindow
             }
 
             var queueNumber = 0;
-            if (local.Phase is CharacterSyncLocalPhase.Pending or CharacterSyncLocalPhase.Releasing)
+            if (local.Phase is CharacterSyncLocalPhase.LocalQueued or CharacterSyncLocalPhase.Releasing)
             {
                 queueNumber = _characterLocalQueue
                     .Where(x => !IsLocalTerminal(x.Phase) && string.IsNullOrWhiteSpace(x.ServerRequestId))
@@ -174,8 +176,8 @@ public sealed partial class MainWindow
             CharacterRequestsListView.SelectedItem = _characterRequests.FirstOrDefault(x => x.Key == selectedKey);
         }
 
-        var localActive = _characterLocalQueue.Count(x => x.Phase is CharacterSyncLocalPhase.Pending or CharacterSyncLocalPhase.Releasing);
-        var serverActive = remoteRequests.Count(x => x.Status is CharacterSyncRequestStatus.Submitting or CharacterSyncRequestStatus.ServerQueued or CharacterSyncRequestStatus.Processing);
+        var localActive = _characterLocalQueue.Count(x => x.Phase is CharacterSyncLocalPhase.LocalQueued or CharacterSyncLocalPhase.Releasing);
+        var serverActive = remoteRequests.Count(x => x.Status is CharacterSyncRequestStatus.Claimed or CharacterSyncRequestStatus.Queued or CharacterSyncRequestStatus.Running);
         var completed = remoteRequests.Count(x => x.Status == CharacterSyncRequestStatus.Completed && !_characterHiddenRequestIds.Contains(x.RequestId));
         var failed = remoteRequests.Count(x => x.Status is CharacterSyncRequestStatus.Failed or CharacterSyncRequestStatus.NeedsReview && !_characterHiddenRequestIds.Contains(x.RequestId))
             + _characterLocalQueue.Count(x => x.Phase == CharacterSyncLocalPhase.Blocked && !_characterHiddenRequestIds.Contains("local:" + x.LocalId) && (string.IsNullOrWhiteSpace(x.ServerRequestId) || !_characterHiddenRequestIds.Contains(x.ServerRequestId)));
@@ -418,5 +420,12 @@ public sealed partial class MainWindow
         CharacterImageNameText.Text = file.Name;
         ClearCharacterImageButton.Visibility = Visibility.Visible;
         UpdateCharacterInputState();
+    }
+
+    private FileOpenPicker CreateFilePicker()
+    {
+        var picker = new FileOpenPicker();
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+        return picker;
     }
 }
