@@ -17,7 +17,8 @@ public sealed class ConnectionTests(StandInServer server)
         Assert.Equal(ArchitectureInfo.Milestone, health.Milestone);
         Assert.Equal(ArchitectureInfo.DatabaseSchemaVersion, health.DatabaseSchemaVersion);
 
-        await api.CreateTextToVideoJobAsync("runtime panel prompt", "client-" + Guid.NewGuid().ToString("N"));
+        for (var index = 0; index < 3; index++)
+            await api.CreateTextToVideoJobAsync("runtime panel prompt", "client-" + Guid.NewGuid().ToString("N"));
         var status = await TestEnvironment.WaitForAsync(() => api.GetRuntimeStatusAsync(), x => x.ActiveBatchId is not null);
         Assert.Equal("Online", status.ServerStatus);
         Assert.Equal("Online", status.WorkerStatus);

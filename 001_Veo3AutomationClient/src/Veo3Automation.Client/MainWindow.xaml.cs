@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         ((Panel)TextPagePanel.Parent).Children.Add(ImagePagePanel);
 
         // Step 1: images and one prompt per image.
-        ChooseImageBatchButton = CreateIconButton("\uE8E5", "Chọn ảnh", "AccentActionButtonStyle");
+        ChooseImageBatchButton = CreateIconButton("\uE8E5", "Chọn ảnh", "AccentButtonStyle");
         ChooseImageBatchButton.Click += ImagePickImagesButton_Click;
         var clearAllButton = CreateIconButton("\uE74D", "Xóa tất cả", "SecondaryActionButtonStyle");
         clearAllButton.Click += ClearAllImageDraftsButton_Click;
@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
         ImageDraftEditorScroll = new ScrollViewer { Content = ImageDraftEditorPanel, Visibility = Visibility.Collapsed };
         ImageDraftListView = new ListView { ItemsSource = _imageDraftImages, SelectionMode = ListViewSelectionMode.None, MaxHeight = 110 };
         ImageValidationText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-        QueueImageToVideoButton = CreateIconButton("\uE724", "Tạo video", "AccentActionButtonStyle");
+        QueueImageToVideoButton = CreateIconButton("\uE724", "Tạo video", "AccentButtonStyle");
         QueueImageToVideoButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         QueueImageToVideoButton.Click += QueueImageToVideoButton_Click;
         ImageInfoBar = new InfoBar();
