@@ -51,7 +51,8 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
     public ImageToVideoRequestDto? Remote { get => _remote; private set => _remote = value; }
     public DateTime CreatedAtUtc { get; private set; }
     public ImageToVideoLocalPhase Phase { get; private set; }
-    public bool IsLocalActive { get; private set; }
+    public bool IsLocalActive => LocalId is not null
+        && Phase is not (ImageToVideoLocalPhase.Completed or ImageToVideoLocalPhase.Failed or ImageToVideoLocalPhase.NeedsReview);
 
     public void UpdateFrom(ImageToVideoRequestViewModel source)
     {
@@ -66,7 +67,6 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
         Remote = source.Remote;
         CreatedAtUtc = source.CreatedAtUtc;
         Phase = source.Phase;
-        IsLocalActive = source.IsLocalActive;
     }
 
     public static ImageToVideoRequestViewModel From(
@@ -96,19 +96,18 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
             Short(local.ServerRequestId ?? local.LocalId),
             remote?.Error ?? local.LastError ?? string.Empty,
             remote,
-            local.Phase,
-            local.Phase is not (ImageToVideoLocalPhase.Completed or ImageToVideoLocalPhase.Failed or ImageToVideoLocalPhase.NeedsReview));
+            local.Phase);
     }
 
     public static ImageToVideoRequestViewModel FromRemote(ImageToVideoRequestDto remote) => Create(
         remote.RequestId, null, remote.RequestId,
         remote.Items.Count, RemoteStatus(remote.Status), $"{remote.Items.Count} video · Lần {remote.AttemptCount}",
-        remote.CreatedAtUtc, Short(remote.RequestId), remote.Error ?? string.Empty, remote, RemotePhase(remote.Status), false);
+        remote.CreatedAtUtc, Short(remote.RequestId), remote.Error ?? string.Empty, remote, RemotePhase(remote.Status));
 
     private static ImageToVideoRequestViewModel Create(
         string key, string? localId, string? serverRequestId, int count, string status, string detail,
         DateTime createdUtc, string shortId, string error, ImageToVideoRequestDto? remote,
-        ImageToVideoLocalPhase phase, bool isLocalActive) => new()
+        ImageToVideoLocalPhase phase) => new()
     {
         _key = key,
         _localId = localId!,
@@ -121,8 +120,7 @@ public sealed class ImageToVideoRequestViewModel : INotifyPropertyChanged
         _errorText = error,
         _remote = remote,
         CreatedAtUtc = createdUtc,
-        Phase = phase,
-        IsLocalActive = isLocalActive
+        Phase = phase
     };
 
     private static string LocalStatus(ImageToVideoLocalQueueEntry local, int position) => local.Phase switch
