@@ -288,6 +288,7 @@ public sealed partial class MainWindow : Window
         await RunBusyAsync(async () =>
         {
             _api?.Dispose();
+            _api = null;
             _api = new Veo3ApiClient(ServerUrlTextBox.Text, ApiKeyPasswordBox.Password);
             var health = await _api.GetHealthAsync();
             if (!string.Equals(health.Status, "ok", StringComparison.OrdinalIgnoreCase))
