@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Text;
 using Veo3Automation.Client;
 using Veo3Automation.Contracts;
@@ -44,6 +45,31 @@ public sealed class ImageToVideoTests(StandInServer server)
         var content = File.ReadAllText(video.FilePath);
         Assert.Contains("sunrise", content);
         Assert.Contains("IMAGE-ONE", content);
+    }
+
+    [Fact]
+    public async Task A_refresh_brings_the_selected_requests_video_rows_up_to_date_in_place()
+    {
+        using var api = server.CreateClient();
+        var images = new[] { WriteFile("a.png", [1]), WriteFile("b.png", [2]) };
+        var items = new List<CreateImageToVideoRequestItem>();
+        foreach (var image in images) items.Add(new((await api.UploadImageToVideoImageAsync(image)).ImageId, "p " + items.Count));
+        var created = (await api.CreateImageToVideoRequestAsync(items.ToArray(), Guid.NewGuid().ToString("N"))).Request;
+        var rows = new ObservableCollection<ImageToVideoItemViewModel>();
+        CallMainWindow<object?>("ReconcileImageItems", rows, created);
+        var first = rows[0];
+        Assert.Equal(("Đang chờ", false), (first.StatusText, first.CanDownload));
+
+        var done = await WaitForAsync(() => api.GetImageToVideoRequestAsync(created.RequestId),
+            x => x!.Status == ImageToVideoRequestStatus.Completed);
+        CallMainWindow<object?>("ReconcileImageItems", rows, done);
+        Assert.Same(first, rows[0]);
+        Assert.Equal(("Hoàn thành", true), (first.StatusText, first.CanDownload));
+
+        CallMainWindow<object?>("ReconcileImageItems", rows, done! with { Items = [done.Items[1]] });
+        Assert.Equal([2], rows.Select(x => x.Ordinal));
+        CallMainWindow<object?>("ReconcileImageItems", rows, null);
+        Assert.Empty(rows);
     }
 
     [Fact]

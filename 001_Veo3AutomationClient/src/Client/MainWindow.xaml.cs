@@ -114,4 +114,50 @@ public sealed partial class MainWindow : Window
             "  </Border>" +
             "</DataTemplate>");
     }
+
+    // Item layout for an image to video request (bound to ImageToVideoRequestViewModel).
+    private static DataTemplate CreateImageToVideoRequestTemplate()
+    {
+        return (DataTemplate)XamlReader.Load(
+            "<DataTemplate xmlns=\"" + PresentationNamespace + "\">" +
+            "  <Border Padding=\"8\">" +
+            "    <StackPanel Spacing=\"2\">" +
+            "      <StackPanel Orientation=\"Horizontal\" Spacing=\"8\">" +
+            "        <TextBlock Text=\"{Binding StatusText, Mode=OneWay}\"/>" +
+            "        <TextBlock Text=\"{Binding ItemCountText, Mode=OneWay}\"/>" +
+            "        <TextBlock Text=\"video\"/>" +
+            "      </StackPanel>" +
+            "      <StackPanel Orientation=\"Horizontal\" Spacing=\"8\">" +
+            "        <TextBlock Text=\"{Binding CreatedLocal, Mode=OneWay}\"/>" +
+            "        <TextBlock Text=\"{Binding ShortId, Mode=OneWay}\"/>" +
+            "      </StackPanel>" +
+            "      <TextBlock TextWrapping=\"Wrap\" Text=\"{Binding DetailText, Mode=OneWay}\"/>" +
+            "      <TextBlock TextWrapping=\"Wrap\"" +
+            "                 Text=\"{Binding ErrorText, Mode=OneWay}\"" +
+            "                 Visibility=\"{Binding ErrorVisibility, Mode=OneWay}\"/>" +
+            "    </StackPanel>" +
+            "  </Border>" +
+            "</DataTemplate>");
+    }
+
+    // Item layout for an image to video entry (bound to ImageToVideoItemViewModel).
+    private static DataTemplate CreateImageToVideoItemTemplate()
+    {
+        return (DataTemplate)XamlReader.Load(
+            "<DataTemplate xmlns=\"" + PresentationNamespace + "\">" +
+            "  <Border Padding=\"8\">" +
+            "    <StackPanel Spacing=\"2\">" +
+            "      <StackPanel Orientation=\"Horizontal\" Spacing=\"8\">" +
+            "        <TextBlock Text=\"{Binding NumberText, Mode=OneWay}\"/>" +
+            "        <TextBlock Text=\"{Binding StatusText, Mode=OneWay}\"/>" +
+            "        <TextBlock Text=\"{Binding ImageName, Mode=OneWay}\"/>" +
+            "      </StackPanel>" +
+            "      <TextBlock TextTrimming=\"CharacterEllipsis\" Text=\"{Binding Prompt, Mode=OneWay}\"/>" +
+            "      <TextBlock TextWrapping=\"Wrap\"" +
+            "                 Text=\"{Binding ErrorText, Mode=OneWay}\"" +
+            "                 Visibility=\"{Binding ErrorVisibility, Mode=OneWay}\"/>" +
+            "    </StackPanel>" +
+            "  </Border>" +
+            "</DataTemplate>");
+    }
 }

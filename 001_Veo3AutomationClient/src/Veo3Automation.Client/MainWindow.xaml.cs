@@ -162,9 +162,9 @@ public sealed partial class MainWindow : Window
         ImageFailedCountText = new TextBlock { Text = "0" };
         ImageSummaryText = CreatePillText(string.Empty);
         ImageLiveRequestPanel = new StackPanel { Spacing = 4 };
-        ImageRequestsListView = new ListView { SelectionMode = ListViewSelectionMode.Single };
+        ImageRequestsListView = new ListView { SelectionMode = ListViewSelectionMode.Single, ItemTemplate = CreateImageToVideoRequestTemplate() };
         ImageRequestsListView.SelectionChanged += ImageRequestsListView_SelectionChanged;
-        ImageItemsListView = new ListView { SelectionMode = ListViewSelectionMode.Single };
+        ImageItemsListView = new ListView { SelectionMode = ListViewSelectionMode.Single, ItemTemplate = CreateImageToVideoItemTemplate() };
         ImageItemsListView.SelectionChanged += ImageItemsListView_SelectionChanged;
         ImagePreviewButton = CreateIconButton("\uE768", "Xem", "SecondaryActionButtonStyle");
         ImagePreviewButton.Click += ImageItemPreviewButton_Click;

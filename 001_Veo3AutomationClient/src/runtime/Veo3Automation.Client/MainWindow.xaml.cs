@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -52,6 +53,8 @@ public sealed partial class MainWindow : Window
 
         if (!string.IsNullOrWhiteSpace(selectedKey) && ImageRequestsListView.SelectedItem == null)
             ImageRequestsListView.SelectedItem = _imageRequests.FirstOrDefault(x => x.Key == selectedKey);
+        ReconcileImageItems(_imageItems, (ImageRequestsListView.SelectedItem as ImageToVideoRequestViewModel)?.Remote);
+        UpdateImageSelectedItemActions();
 
         var localCount = desired.Count(x => !IsImageLocalTerminal(x.Phase));
         var serverActive = desired.Count(x => x.Remote is { Status: ImageToVideoRequestStatus.Queued or ImageToVideoRequestStatus.Claimed or ImageToVideoRequestStatus.Running });
@@ -221,6 +224,11 @@ public sealed partial class MainWindow : Window
 
     private void ImageItemsListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        UpdateImageSelectedItemActions();
+    }
+
+    private void UpdateImageSelectedItemActions()
+    {
         var item = ImageItemsListView.SelectedItem as ImageToVideoItemViewModel;
         ImagePreviewButton.DataContext = item;
         ImageDownloadButton.DataContext = item;
@@ -234,6 +242,18 @@ public sealed partial class MainWindow : Window
         if (ImageRequestsListView.SelectedItem is not ImageToVideoRequestViewModel { Remote: { } remote }) return;
         foreach (var item in remote.Items.OrderBy(x => x.Ordinal))
             _imageItems.Add(ImageToVideoItemViewModel.From(remote.RequestId, item));
+    }
+
+    // Brings the selected request's video rows up to date in place, matched by Ordinal, so a selected video stays selected.
+    private static void ReconcileImageItems(ObservableCollection<ImageToVideoItemViewModel> target, ImageToVideoRequestDto? remote)
+    {
+        var desired = remote?.Items.OrderBy(x => x.Ordinal).Select(x => ImageToVideoItemViewModel.From(remote.RequestId, x)).ToList() ?? [];
+        foreach (var removed in target.Where(x => desired.All(d => d.Ordinal != x.Ordinal)).ToArray()) target.Remove(removed);
+        for (var index = 0; index < desired.Count; index++)
+        {
+            if (index < target.Count && target[index].Ordinal == desired[index].Ordinal) target[index].UpdateFrom(desired[index]);
+            else target.Insert(index, desired[index]);
+        }
     }
 
     private ImageToVideoItemViewModel? ResolveImageItem(object? sender)
