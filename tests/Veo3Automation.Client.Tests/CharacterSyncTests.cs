@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.UI.Xaml;
 using Veo3Automation.Client;
@@ -44,6 +46,34 @@ public sealed class CharacterSyncTests(StandInServer server)
         Assert.Contains("Linh uống trà", content);
         Assert.Contains("FACE-OF-LINH", content);
         Assert.Equal(CharacterSyncRequestStatus.Completed, (await api.GetCharacterSyncRequestAsync(remote.RequestId))!.Status);
+    }
+
+    [Fact]
+    public async Task The_local_FIFO_waits_for_another_active_request_then_submits_its_own()
+    {
+        using var api = server.CreateClient();
+        var other = await api.CreateCharacterSyncRequestAsync(
+            (await api.UploadCharacterSyncImageAsync(WriteFile("an.png", [1]))).ImageId, "An", ["An 1", "An 2", "An 3"], "other-key");
+        var store = new CharacterSyncLocalQueueStore();
+        var entry = store.CreateEntry(WriteFile("binh.png", [2]), "Binh", ["Binh cười"]);
+
+        // The FIFO is MainWindow's own; only the fields it reads are set, as the window's constructor would.
+        var window = (MainWindow)RuntimeHelpers.GetUninitializedObject(typeof(MainWindow));
+        foreach (var (field, value) in new (string, object)[] { ("_api", api), ("_characterQueueGate", new SemaphoreSlim(1, 1)),
+                     ("_characterLocalQueue", new List<CharacterSyncLocalQueueEntry> { entry }), ("_characterQueueStore", store) })
+            typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, value);
+        var process = () => (Task)typeof(MainWindow).GetMethod("ProcessCharacterSyncLocalQueueAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, null)!;
+
+        // Its last step writes the queue summary into the window's text, which only a real window has.
+        await Assert.ThrowsAsync<NullReferenceException>(process);
+        Assert.Equal((null, CharacterSyncLocalPhase.LocalQueued), (entry.ServerRequestId, entry.Phase));
+        Assert.StartsWith("Đang có Character Sync request khác", entry.LastError);
+
+        await WaitForAsync(() => api.GetCharacterSyncRequestAsync(other.Request.RequestId), x => x!.Status == CharacterSyncRequestStatus.Completed);
+        await Assert.ThrowsAsync<NullReferenceException>(process);
+        Assert.Equal(CharacterSyncLocalPhase.ServerActive, entry.Phase);
+        var own = await WaitForAsync(() => api.GetCharacterSyncRequestAsync(entry.ServerRequestId!), x => x!.Status == CharacterSyncRequestStatus.Completed);
+        Assert.Equal(("Binh", entry.IdempotencyKey), (own!.CharacterName, own.IdempotencyKey));
     }
 
     [Fact]

@@ -63,7 +63,7 @@ public sealed partial class MainWindow
                 }
 
                 activeRemote = await _api.GetMyCharacterSyncRequestsAsync(300);
-                var activeRequest = activeRemote.FirstOrDefault(x => !IsRemoteTerminal(x.Status));
+                var activeRequest = activeRemote.FirstOrDefault(x => !IsRemoteTerminal(x.Status) && string.Equals(x.IdempotencyKey, head.IdempotencyKey, StringComparison.Ordinal));
                 if (activeRequest is null)
                 {
                     break;
