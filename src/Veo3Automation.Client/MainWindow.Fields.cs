@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
     private Button? ImageRefreshButton;
     private Button? ImageClearRequestsButton;
     private StackPanel? ImageLiveRequestPanel;
-        private CancellationTokenSource? _imageSuccessDismissCts;
+    private CancellationTokenSource? _imageSuccessDismissCts;
     private TextBlock? ImageSummaryText;
     private TextBlock? ImageLocalCountText;
     private TextBlock? ImageServerActiveCountText;

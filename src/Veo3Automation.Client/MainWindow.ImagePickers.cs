@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
                     Dictionary<string, CharacterSyncRequestDto> byId = requests.ToDictionary(r => r.RequestId, StringComparer.Ordinal);
                     bool remoteActive = requests.Any(r => !IsRemoteTerminal(r.Status));
                     bool localActive = _characterLocalQueue.Any(entry => IsCharacterLocalEntryActive(entry, byId));
-                    if (remoteActive | localActive)
+                    if (remoteActive || localActive)
                     {
                         FooterStatusText.Text = "Không thể xóa lịch sử khi còn request Đồng bộ nhân vật đang chờ hoặc xử lý.";
                         return;
@@ -173,10 +173,10 @@ public sealed partial class MainWindow : Window
         try
         {
             FileOpenPicker fileOpenPicker = new FileOpenPicker();
-            string[] array = new string[5] { ".png", ".jpg", ".jpeg", ".webp", ".bmp" };
-            foreach (string item in array)
+            string[] fileTypes = { ".png", ".jpg", ".jpeg", ".webp", ".bmp" };
+            foreach (string fileType in fileTypes)
             {
-                fileOpenPicker.FileTypeFilter.Add(item);
+                fileOpenPicker.FileTypeFilter.Add(fileType);
             }
 
             nint windowHandle = WinRT.Interop.WindowNative.GetWindowHandle(this);
@@ -187,15 +187,14 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            Dictionary<string, string> memory = CaptureImageDraftPromptsByPath();
+            Dictionary<string, string> promptsByPath = CaptureImageDraftPromptsByPath();
             HashSet<string> existingPaths = new HashSet<string>(from x in _imageDraftImages
                                                                 select Path.GetFullPath(x.Path), StringComparer.OrdinalIgnoreCase);
-            FileInfo[] array2 = storageFiles
+            FileInfo[] pickedFiles = storageFiles
                 .Select(f => new FileInfo(f.Path))
                 .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
-            FileInfo[] array3 = array2;
-            foreach (FileInfo fileInfo in array3)
+            foreach (FileInfo fileInfo in pickedFiles)
             {
                 fileInfo.Refresh();
                 if (!fileInfo.Exists || fileInfo.Length <= 0)
@@ -203,40 +202,40 @@ public sealed partial class MainWindow : Window
                     throw new InvalidOperationException("Ảnh " + fileInfo.Name + " không tồn tại hoặc rỗng.");
                 }
 
-                if (fileInfo.Length > 31457280)
+                if (fileInfo.Length > ArchitectureInfo.ImageToVideoMaxImageBytes)
                 {
-                    throw new InvalidOperationException($"Ảnh {fileInfo.Name} vượt giới hạn {MainWindow.FormatBytes(31457280L)}.");
+                    throw new InvalidOperationException($"Ảnh {fileInfo.Name} vượt giới hạn {FormatBytes(ArchitectureInfo.ImageToVideoMaxImageBytes)}.");
                 }
             }
 
-            FileInfo[] array4 = array2.Where(f => !existingPaths.Contains(f.FullName)).ToArray();
-            if (_imageDraftImages.Count + array4.Length > 20)
+            FileInfo[] newFiles = pickedFiles.Where(f => !existingPaths.Contains(f.FullName)).ToArray();
+            if (_imageDraftImages.Count + newFiles.Length > ArchitectureInfo.ImageToVideoMaxItemCount)
             {
-                throw new InvalidOperationException($"Tổng số ảnh trong request tối đa {20}. Hiện có {_imageDraftImages.Count} ảnh và đang thêm {array4.Length} ảnh mới.");
+                throw new InvalidOperationException($"Tổng số ảnh trong request tối đa {ArchitectureInfo.ImageToVideoMaxItemCount}. Hiện có {_imageDraftImages.Count} ảnh và đang thêm {newFiles.Length} ảnh mới.");
             }
 
-            if (array4.Length == 0)
+            if (newFiles.Length == 0)
             {
                 ShowInfo(ImageInfoBar, "Không có ảnh mới", "Các ảnh vừa chọn đã có trong danh sách hiện tại.", InfoBarSeverity.Informational);
                 return;
             }
 
-            (string Path, string FileName)[] array5 = (from x in _imageDraftImages
+            (string Path, string FileName)[] images = (from x in _imageDraftImages
                                                        orderby x.Ordinal
-                                                       select (x.Path, x.FileName)).Concat(from x in array4
+                                                       select (x.Path, x.FileName)).Concat(from x in newFiles
                                                                                            select (x.FullName, x.Name)).ToArray();
             _imageDraftImages.Clear();
-            for (int num3 = 0; num3 < array5.Length; num3++)
+            for (int index = 0; index < images.Length; index++)
             {
                 _imageDraftImages.Add(new ImageToVideoDraftImage
                 {
-                    Ordinal = num3 + 1,
-                    Path = array5[num3].Path,
-                    FileName = array5[num3].FileName
+                    Ordinal = index + 1,
+                    Path = images[index].Path,
+                    FileName = images[index].FileName
                 });
             }
 
-            RebuildImageDraftEditorRows(memory);
+            RebuildImageDraftEditorRows(promptsByPath);
             UpdateImageInputState();
         }
         catch (Exception ex)

@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
         {
             var item = items[itemIndex];
             var itemViewModel = ImageToVideoItemViewModel.From(request.Remote.RequestId, item);
-            var row2 = new Border { Background = itemIndex % 2 == 0 ? GetBrush("CardBrush") : GetBrush("CardSubtleBrush"), CornerRadius = new CornerRadius(7), Padding = new Thickness(9, 8, 7, 8), BorderBrush = GetBrush("CardStrokeBrush"), BorderThickness = new Thickness(0, itemIndex == 0 ? 0 : .5, 0, 0) };
+            var itemRow = new Border { Background = itemIndex % 2 == 0 ? GetBrush("CardBrush") : GetBrush("CardSubtleBrush"), CornerRadius = new CornerRadius(7), Padding = new Thickness(9, 8, 7, 8), BorderBrush = GetBrush("CardStrokeBrush"), BorderThickness = new Thickness(0, itemIndex == 0 ? 0 : .5, 0, 0) };
             var grid = new Grid { ColumnSpacing = 8 };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -183,8 +183,8 @@ public sealed partial class MainWindow : Window
                 Grid.SetColumn(preview, 1);
                 grid.Children.Add(preview);
             }
-            row2.Child = grid;
-            layout.Children.Add(row2);
+            itemRow.Child = grid;
+            layout.Children.Add(itemRow);
         }
         return card;
     }

@@ -86,7 +86,7 @@ public sealed class ImageToVideoItemViewModel : INotifyPropertyChanged
 
     public static ImageToVideoItemViewModel From(string requestId, ImageToVideoRequestItemDto item)
     {
-        var newItem = new ImageToVideoItemViewModel
+        return new ImageToVideoItemViewModel
         {
             _requestId = requestId,
             _ordinal = item.Ordinal,
@@ -105,7 +105,6 @@ public sealed class ImageToVideoItemViewModel : INotifyPropertyChanged
             _canDownload = item.Status == ImageToVideoItemStatus.Completed
                 && !string.IsNullOrWhiteSpace(item.OutputArtifactId)
         };
-        return newItem;
     }
 
     public override string ToString()
