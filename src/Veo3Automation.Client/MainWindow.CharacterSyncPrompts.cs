@@ -209,7 +209,7 @@ namespace Veo3Automation.Client
                 errors.Add("Tên nhân vật phải có tối thiểu 4 ký tự.");
             }
 
-            if (prompts.Length is < 1 or > 20)
+            if (prompts.Length is < 1 or > ArchitectureInfo.CharacterSyncMaxPromptCount)
             {
                 errors.Add("Số prompt phải từ 1 đến 20.");
             }
@@ -309,7 +309,7 @@ namespace Veo3Automation.Client
                 return;
             }
 
-            if (prompts.Length < 1 || prompts.Length > 20)
+            if (prompts.Length < 1 || prompts.Length > ArchitectureInfo.CharacterSyncMaxPromptCount)
             {
                 ShowInfo(CharacterInfoBar, "Số prompt không hợp lệ", "Mỗi request nhận 1..20 prompt.", InfoBarSeverity.Warning);
                 return;

@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Veo3Automation.Client.Api;
+using Veo3Automation.Contracts;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 
@@ -30,10 +31,9 @@ public sealed partial class MainWindow
             throw new InvalidOperationException("Ảnh đã chọn không tồn tại hoặc rỗng.");
         }
 
-        var maxBytes = 31457280L;
-        if (info.Length > maxBytes)
+        if (info.Length > ArchitectureInfo.CharacterSyncMaxImageBytes)
         {
-            throw new InvalidOperationException($"Ảnh vượt giới hạn {FormatBytes(maxBytes)}.");
+            throw new InvalidOperationException($"Ảnh vượt giới hạn {FormatBytes(ArchitectureInfo.CharacterSyncMaxImageBytes)}.");
         }
 
         var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(info.FullName));
@@ -275,7 +275,7 @@ public sealed partial class MainWindow
     private void UpdateCharacterInputState()
     {
         var prompts = ParseCharacterPrompts(CharacterPromptTextBox.Text);
-        CharacterPromptCountText.Text = $"{prompts.Length} / {20} prompt";
+        CharacterPromptCountText.Text = $"{prompts.Length} / {ArchitectureInfo.CharacterSyncMaxPromptCount} prompt";
         _characterPromptPreviewItems.Clear();
         for (var index = 0; index < prompts.Length; index++)
         {

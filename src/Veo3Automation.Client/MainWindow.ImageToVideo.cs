@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Veo3Automation.Client.Api;
+using Veo3Automation.Contracts;
 
 
 public sealed partial class MainWindow
@@ -252,12 +253,12 @@ public sealed partial class MainWindow
         var prompts = CollectImageDraftPrompts();
         var imageCount = _imageDraftImages.Count;
 
-        ImageDraftCountText.Text = $"{imageCount} / {20} ảnh";
-        ImagePromptCountText.Text = $"{prompts.Length} / {20} prompt";
+        ImageDraftCountText.Text = $"{imageCount} / {ArchitectureInfo.ImageToVideoMaxItemCount} ảnh";
+        ImagePromptCountText.Text = $"{prompts.Length} / {ArchitectureInfo.ImageToVideoMaxItemCount} prompt";
 
         if (ImagePairCountText is not null)
         {
-            ImagePairCountText.Text = $"{Math.Min(imageCount, prompts.Length)} / {20} cặp";
+            ImagePairCountText.Text = $"{Math.Min(imageCount, prompts.Length)} / {ArchitectureInfo.ImageToVideoMaxItemCount} cặp";
         }
 
         if (imageCount == 0 && prompts.Length == 0)
@@ -290,7 +291,7 @@ public sealed partial class MainWindow
             _api is not null &&
             !_busy &&
             imageCount >= 1 &&
-            imageCount <= 20 &&
+            imageCount <= ArchitectureInfo.ImageToVideoMaxItemCount &&
             prompts.Length == imageCount;
     }
 
@@ -303,7 +304,7 @@ public sealed partial class MainWindow
 
         var prompts = CollectImageDraftPrompts();
         var images = _imageDraftImages.ToArray();
-        if (images.Length is < 1 or > 20 || prompts.Length != images.Length)
+        if (images.Length is < 1 or > ArchitectureInfo.ImageToVideoMaxItemCount || prompts.Length != images.Length)
         {
             ShowInfo(
                 ImageInfoBar,
@@ -412,9 +413,9 @@ public sealed partial class MainWindow
                     {
                         head.Phase = remote.Status switch
                         {
-                            Veo3Automation.Contracts.ImageToVideoRequestStatus.Completed => ImageToVideoLocalPhase.Completed,
-                            Veo3Automation.Contracts.ImageToVideoRequestStatus.Failed => ImageToVideoLocalPhase.Failed,
-                            Veo3Automation.Contracts.ImageToVideoRequestStatus.NeedsReview => ImageToVideoLocalPhase.NeedsReview,
+                            ImageToVideoRequestStatus.Completed => ImageToVideoLocalPhase.Completed,
+                            ImageToVideoRequestStatus.Failed => ImageToVideoLocalPhase.Failed,
+                            ImageToVideoRequestStatus.NeedsReview => ImageToVideoLocalPhase.NeedsReview,
                             _ => head.Phase
                         };
                         head.LastError = remote.Error;
@@ -467,7 +468,7 @@ public sealed partial class MainWindow
                     var created = await _api.CreateImageToVideoRequestAsync(
                         head.Items
                             .OrderBy(x => x.Ordinal)
-                            .Select(x => new Veo3Automation.Contracts.CreateImageToVideoRequestItem(
+                            .Select(x => new CreateImageToVideoRequestItem(
                                 x.UploadedImageId!,
                                 x.Prompt))
                             .ToArray(),

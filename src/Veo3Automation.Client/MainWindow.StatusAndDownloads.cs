@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window
     {
         var count = ParsePrompts(PromptTextBox.Text).Length;
         PromptCountText.Text = $"{count} / 10 prompt";
-        SendButton.IsEnabled = _api is not null && !_busy && count > 0 && count <= 10;
+        SendButton.IsEnabled = _api is not null && !_busy && count > 0 && count <= ArchitectureInfo.TextToVideoMaxBatchSize;
     }
 
     private void UpdateSelectedActions()

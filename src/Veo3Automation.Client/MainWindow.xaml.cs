@@ -315,7 +315,7 @@ public sealed partial class MainWindow : Window
             ShowInfo(CreateInfoBar, "Chưa có prompt", "Nhập ít nhất một prompt.", InfoBarSeverity.Warning);
             return;
         }
-        if (prompts.Length > 10)
+        if (prompts.Length > ArchitectureInfo.TextToVideoMaxBatchSize)
         {
             ShowInfo(CreateInfoBar, "Quá số lượng", "Mỗi lần gửi tối đa 10 prompt.", InfoBarSeverity.Warning);
             return;
