@@ -11,16 +11,12 @@ public sealed record HealthResponse(
     string Status,
     string Milestone,
     string Baseline,
-    int DatabaseSchemaVersion)
-{
-}
+    int DatabaseSchemaVersion);
 
 public sealed record VideoDownloadResult(
     string FilePath,
     long LengthBytes,
-    string? ResponseFileName)
-{
-}
+    string? ResponseFileName);
 
 public sealed class Veo3ApiException : Exception
 {
