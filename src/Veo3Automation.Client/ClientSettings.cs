@@ -23,10 +23,10 @@ public static class ClientSettingsStore
         }
     }
 
-    public static ClientSettings Load()
+    public static ClientSettings Load(bool useEnvironment = true)
     {
-        var envServer = Environment.GetEnvironmentVariable("VEO3_SERVER_URL");
-        var envKey = Environment.GetEnvironmentVariable("VEO3_API_KEY");
+        var envServer = useEnvironment ? Environment.GetEnvironmentVariable("VEO3_SERVER_URL") : null;
+        var envKey = useEnvironment ? Environment.GetEnvironmentVariable("VEO3_API_KEY") : null;
         ClientSettings? persisted = null;
 
         try
@@ -87,7 +87,7 @@ public static class ClientSettingsStore
 
     public static ClientSettings SaveVideoFolder(string videoSaveFolder)
     {
-        var current = Load();
+        var current = Load(useEnvironment: false);
         var updated = current with { VideoSaveFolder = NormalizeVideoSaveFolder(videoSaveFolder) };
         Save(updated);
         return updated;
@@ -95,7 +95,7 @@ public static class ClientSettingsStore
 
     public static ClientSettings SaveTextHistoryClearedBefore(DateTime clearedBeforeUtc)
     {
-        var current = Load();
+        var current = Load(useEnvironment: false);
         var updated = current with
         {
             TextHistoryClearedBeforeUtc = clearedBeforeUtc == default ? DateTime.MinValue : clearedBeforeUtc.ToUniversalTime()

@@ -33,6 +33,10 @@ public sealed class SettingsTests
             var loaded = ClientSettingsStore.Load();
             Assert.Equal("http://127.0.0.1:6000", loaded.ServerUrl);
             Assert.Equal("env-key", loaded.ApiKey);
+
+            // Saving the video folder or the text history cutoff keeps the saved connection.
+            ClientSettingsStore.SaveVideoFolder(Path.Combine(Path.GetTempPath(), "veo3-env-videos"));
+            ClientSettingsStore.SaveTextHistoryClearedBefore(DateTime.UtcNow);
         }
         finally
         {
@@ -40,7 +44,9 @@ public sealed class SettingsTests
             Environment.SetEnvironmentVariable("VEO3_API_KEY", null);
         }
 
-        Assert.Equal("saved-key", ClientSettingsStore.Load().ApiKey);
+        var saved = ClientSettingsStore.Load();
+        Assert.Equal("http://saved.invalid", saved.ServerUrl);
+        Assert.Equal("saved-key", saved.ApiKey);
     }
 
     [Fact]
