@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Text;
 using Veo3Automation.Client;
+using Veo3Automation.Client.Api;
 using Veo3Automation.Contracts;
 using static Veo3Automation.Client.Tests.TestEnvironment;
 
@@ -107,6 +108,25 @@ public sealed class ImageToVideoTests(StandInServer server)
         File.WriteAllText(store.QueuePath, "[ broken");
         Assert.Empty(store.Load());
         Assert.Single(Directory.GetFiles(store.RootFolder, "queue.json.corrupt-*"));
+    }
+
+    [Fact]
+    public async Task An_upload_that_takes_longer_than_thirty_seconds_is_not_cancelled()
+    {
+        // A slow link: the image needs 31 s to reach the stand-in.
+        using var http = new HttpClient(new SlowLinkHandler());
+        using var api = new Veo3ApiClient(server.BaseUrl, StandInServer.ApiKey, http);
+        var uploaded = await api.UploadImageToVideoImageAsync(WriteFile("large.png", [7]));
+        Assert.False(string.IsNullOrWhiteSpace(uploaded.ImageId));
+    }
+
+    private sealed class SlowLinkHandler() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(31), cancellationToken);
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 
     internal static ImageToVideoRequestDto Request(ImageToVideoRequestStatus status, params ImageToVideoRequestItemDto[] items)

@@ -11,6 +11,8 @@ public sealed class Veo3ApiClient : IDisposable
 {
     private const long MaxImageBytes = 30L * 1024 * 1024;
     private const int MaxPromptsPerRequest = 20;
+    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan UploadTimeout = TimeSpan.FromMinutes(10);
 
     private readonly HttpClient _httpClient;
     private readonly bool _ownsHttpClient;
@@ -36,14 +38,15 @@ public sealed class Veo3ApiClient : IDisposable
         _ownsHttpClient = httpClient is null;
         _httpClient = httpClient ?? new HttpClient();
         _httpClient.BaseAddress = EnsureTrailingSlash(parsedBaseUri);
-        _httpClient.Timeout = TimeSpan.FromSeconds(30);
+        _httpClient.Timeout = Timeout.InfiniteTimeSpan;
         _jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         _jsonOptions.Converters.Add(new JsonStringEnumConverter());
     }
 
     public async Task<HealthResponse> GetHealthAsync(CancellationToken cancellationToken = default)
     {
-        using var response = await _httpClient.GetAsync("health", cancellationToken);
+        using var message = new HttpRequestMessage(HttpMethod.Get, "health");
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<HealthResponse>(_jsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Server trả health response rỗng.");
@@ -52,7 +55,7 @@ public sealed class Veo3ApiClient : IDisposable
     public async Task<RuntimeStatusDto> GetRuntimeStatusAsync(CancellationToken cancellationToken = default)
     {
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, "runtime/status");
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<RuntimeStatusDto>(_jsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Server trả runtime-status response rỗng.");
@@ -63,7 +66,7 @@ public sealed class Veo3ApiClient : IDisposable
         var request = new CreateJobRequest(JobType.TextToVideo, prompt, idempotencyKey);
         using var message = CreateAuthenticatedRequest(HttpMethod.Post, "jobs");
         message.Content = JsonContent.Create(request, options: _jsonOptions);
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<CreateJobResponse>(_jsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Server trả create-job response rỗng.");
@@ -73,7 +76,7 @@ public sealed class Veo3ApiClient : IDisposable
     {
         if (limit is < 1 or > 1000) throw new ArgumentOutOfRangeException(nameof(limit), "limit phải trong khoảng 1..1000.");
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, $"jobs/my?limit={limit}");
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<JobDto[]>(_jsonOptions, cancellationToken) ?? [];
     }
@@ -82,7 +85,7 @@ public sealed class Veo3ApiClient : IDisposable
     {
         if (string.IsNullOrWhiteSpace(jobId)) throw new ArgumentException("JobId không được rỗng.", nameof(jobId));
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, "jobs/" + Uri.EscapeDataString(jobId.Trim()));
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         if (response.StatusCode == HttpStatusCode.NotFound) return null;
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<JobDto>(_jsonOptions, cancellationToken);
@@ -97,7 +100,7 @@ public sealed class Veo3ApiClient : IDisposable
         if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
 
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, "jobs/" + Uri.EscapeDataString(jobId.Trim()) + "/video");
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
         await using (var destination = new FileStream(fullPath, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true))
@@ -146,7 +149,7 @@ public sealed class Veo3ApiClient : IDisposable
         content.Headers.ContentType = new MediaTypeHeaderValue(GetImageContentType(file.Extension));
         message.Content = content;
 
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken, UploadTimeout);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<UploadCharacterSyncImageResponse>(_jsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Server trả upload-image response rỗng.");
@@ -188,7 +191,7 @@ public sealed class Veo3ApiClient : IDisposable
             idempotencyKey);
         using var message = CreateAuthenticatedRequest(HttpMethod.Post, "character-sync/requests");
         message.Content = JsonContent.Create(request, options: _jsonOptions);
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<CreateCharacterSyncResponse>(_jsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Server trả Character Sync create response rỗng.");
@@ -202,7 +205,7 @@ public sealed class Veo3ApiClient : IDisposable
         }
 
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, $"character-sync/requests/my?limit={limit}");
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<CharacterSyncRequestDto[]>(_jsonOptions, cancellationToken)
             ?? [];
@@ -239,7 +242,7 @@ public sealed class Veo3ApiClient : IDisposable
         using var message = CreateAuthenticatedRequest(
             HttpMethod.Get,
             $"character-sync/requests/{Uri.EscapeDataString(requestId.Trim())}/items/{ordinal}/video");
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
         await using (var destination = new FileStream(
@@ -273,7 +276,7 @@ public sealed class Veo3ApiClient : IDisposable
         }
 
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, "character-sync/requests/" + Uri.EscapeDataString(requestId.Trim()));
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
@@ -317,7 +320,7 @@ public sealed class Veo3ApiClient : IDisposable
         content.Headers.ContentType = new MediaTypeHeaderValue(GetImageContentType(file.Extension));
         message.Content = content;
 
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken, UploadTimeout);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<UploadImageToVideoImageResponse>(_jsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Server trả Image→Video upload response rỗng.");
@@ -343,7 +346,7 @@ public sealed class Veo3ApiClient : IDisposable
         var request = new CreateImageToVideoRequest(items, idempotencyKey);
         using var message = CreateAuthenticatedRequest(HttpMethod.Post, "image-to-video/requests");
         message.Content = JsonContent.Create(request, options: _jsonOptions);
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<CreateImageToVideoResponse>(_jsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Server trả Image→Video create response rỗng.");
@@ -357,7 +360,7 @@ public sealed class Veo3ApiClient : IDisposable
         }
 
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, $"image-to-video/requests/my?limit={limit}");
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<ImageToVideoRequestDto[]>(_jsonOptions, cancellationToken) ?? [];
     }
@@ -370,7 +373,7 @@ public sealed class Veo3ApiClient : IDisposable
         }
 
         using var message = CreateAuthenticatedRequest(HttpMethod.Get, "image-to-video/requests/" + Uri.EscapeDataString(requestId.Trim()));
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
@@ -411,7 +414,7 @@ public sealed class Veo3ApiClient : IDisposable
         using var message = CreateAuthenticatedRequest(
             HttpMethod.Get,
             $"image-to-video/requests/{Uri.EscapeDataString(requestId.Trim())}/items/{ordinal}/video");
-        using var response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await SendAsync(message, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
         await using (var destination = new FileStream(
@@ -440,6 +443,21 @@ public sealed class Veo3ApiClient : IDisposable
     public void Dispose()
     {
         if (_ownsHttpClient) _httpClient.Dispose();
+    }
+
+    // Each call gets its own timeout up to the response headers: an image upload sends its whole body in that time.
+    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage message, CancellationToken cancellationToken, TimeSpan? timeout = null)
+    {
+        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        timeoutSource.CancelAfter(timeout ?? RequestTimeout);
+        try
+        {
+            return await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeoutSource.Token);
+        }
+        catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            throw new TimeoutException($"Server không phản hồi trong {(timeout ?? RequestTimeout).TotalSeconds} giây.", ex);
+        }
     }
 
     private HttpRequestMessage CreateAuthenticatedRequest(HttpMethod method, string relativeUri)
