@@ -47,6 +47,7 @@ public sealed partial class MainWindow : Window
     private readonly Dictionary<string, int> _characterSelectedOrdinals = new(StringComparer.Ordinal);
     private readonly ObservableCollection<CharacterPromptPreviewItem> _characterPromptPreviewItems = new();
     private readonly DispatcherTimer _pollTimer = new();
+    private Task _pollRefresh = Task.CompletedTask;
     private readonly CharacterSyncLocalQueueStore _characterQueueStore = new();
     private readonly SemaphoreSlim _characterQueueGate = new(1, 1);
     private readonly HashSet<string> _characterHiddenRequestIds = LoadCharacterHiddenIds();
@@ -287,6 +288,8 @@ public sealed partial class MainWindow : Window
         if (_busy) return;
         await RunBusyAsync(async () =>
         {
+            // A refresh that the poll timer started finishes with the client it is using before that client goes.
+            await Task.WhenAny(_pollRefresh);
             _api?.Dispose();
             _api = null;
             _api = new Veo3ApiClient(ServerUrlTextBox.Text, ApiKeyPasswordBox.Password);
@@ -355,10 +358,10 @@ public sealed partial class MainWindow : Window
 
     private async void PollTimer_Tick(object? sender, object e)
     {
-        if (_api is null || _busy) return;
+        if (_api is null || _busy || !_pollRefresh.IsCompleted) return;
         try
         {
-            await RefreshAllCoreAsync();
+            await (_pollRefresh = RefreshAllCoreAsync());
         }
         catch (Exception ex)
         {
