@@ -448,15 +448,16 @@ public sealed class Veo3ApiClient : IDisposable
     // Each call gets its own timeout up to the response headers: an image upload sends its whole body in that time.
     private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage message, CancellationToken cancellationToken, TimeSpan? timeout = null)
     {
+        var limit = timeout ?? RequestTimeout;
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeoutSource.CancelAfter(timeout ?? RequestTimeout);
+        timeoutSource.CancelAfter(limit);
         try
         {
             return await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeoutSource.Token);
         }
         catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
         {
-            throw new TimeoutException($"Server không phản hồi trong {(timeout ?? RequestTimeout).TotalSeconds} giây.", ex);
+            throw new TimeoutException($"Server không phản hồi trong {limit.TotalSeconds} giây.", ex);
         }
     }
 
